@@ -1,0 +1,10 @@
+namespace Landedex.Contracts
+{
+    public enum OAuthMode
+    {
+        Login,
+        Signup,
+        Link,
+        Authorize
+    }
+}
