@@ -6,6 +6,7 @@ using Landedex.Services;
 using Landedex.Web;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -29,6 +30,9 @@ builder.Services.AddDbContext<LandedexDbContext>(options => options
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddMemoryCache();
 builder.Services.AddControllersWithViews(options => options.Filters.Add<ExceptionStatusFilter>());
+// Autofac answers for any IList<T>, so a list parameter would be taken for a service; actions
+// bind such parameters from the body instead.
+builder.Services.Configure<ApiBehaviorOptions>(options => options.DisableImplicitFromServicesParameters = true);
 
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options =>

@@ -8,12 +8,15 @@ using YamlDotNet.RepresentationModel;
 
 namespace Landedex.Services.Builds
 {
-    public class YamlParseException : Exception
+    /// <summary>
+    /// Bad YAML, with the line and column where it fails; a bad request when it reaches a caller.
+    /// </summary>
+    public class YamlParseException : BusinessLogicException
     {
         public int Line { get; }
         public int Column { get; }
 
-        public YamlParseException(string message, int line, int column) : base(message)
+        public YamlParseException(string message, int line, int column) : base($"{message} (line {line}, column {column})")
         {
             Line = line;
             Column = column;
@@ -30,13 +33,19 @@ namespace Landedex.Services.Builds
         public static List<BuildConfiguration> Parse(string yaml)
         {
             var stream = new YamlStream();
+            var scanner = new Scanner(new StringReader(yaml ?? ""));
             try
             {
-                stream.Load(new StringReader(yaml ?? ""));
+                stream.Load(new Parser(scanner));
             }
             catch (YamlException ex)
             {
                 throw new YamlParseException(ex.InnerException?.Message ?? ex.Message, (int)ex.Start.Line, (int)ex.Start.Column);
+            }
+            catch (InvalidOperationException)
+            {
+                // The scanner fails this way on some unclosed flow collections.
+                throw new YamlParseException("Unexpected end of a flow collection", (int)scanner.CurrentPosition.Line, (int)scanner.CurrentPosition.Column);
             }
 
             return stream.Documents.Select(d => ParseDocument(d.RootNode)).ToList();
