@@ -203,6 +203,7 @@ namespace Landedex.Services
             {
                 job.Status = BuildStatus.Cancelled;
                 job.Finished = now;
+                eventLog.Warning(EventLogSource.BuildJob, job.JobId, reason);
             }
             if (!BuildStatus.IsCompleted(build.Status))
             {
