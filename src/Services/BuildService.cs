@@ -148,7 +148,7 @@ namespace Landedex.Services
 
             if (reBuildId > 0)
             {
-                foreach (var source in GetBuild(reBuildId).Jobs)
+                foreach (var source in GetBuild(reBuildId).Jobs.OrderBy(j => j.Job.Created))
                 {
                     var rerun = source.Job.Status == BuildStatus.Failed || source.Job.Status == BuildStatus.Cancelled;
                     var job = NewJob(build, source.Job.Name, source.ImageName);

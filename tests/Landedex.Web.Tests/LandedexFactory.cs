@@ -53,6 +53,16 @@ public class LandedexFactory : WebApplicationFactory<Program>
 
 public static class HttpExtensions
 {
+    public static Task<JsonNode> AddProject(this HttpClient client, string name, string repositoryName)
+    {
+        return client.PostAsJsonAsync("/api/projects", new { repositoryProvider = "gitHub", repositoryName, projectName = name }).Json();
+    }
+
+    public static Task<JsonNode> StartBuild(this HttpClient client, string accountName, string projectSlug, string branch)
+    {
+        return client.PostAsJsonAsync("/api/builds", new { accountName, projectSlug, branch }).Json();
+    }
+
     public static async Task<JsonNode> Json(this Task<HttpResponseMessage> request)
     {
         var response = await request;
