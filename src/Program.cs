@@ -19,8 +19,16 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     // Every class of this program that implements one of its interfaces, one per request.
     container.RegisterAssemblyTypes(typeof(Program).Assembly)
         .Where(t => !t.IsAbstract && t.GetInterfaces().Any(i => i.Namespace != null && i.Namespace.StartsWith("Landedex")))
+        .Except<SourceControlProvider>()
         .AsImplementedInterfaces()
         .InstancePerLifetimeScope();
+
+    // The source-control providers whose authorizations an account keeps, by key.
+    foreach (var provider in new[] { "gitHub", "stash", "vso" })
+    {
+        container.RegisterType<SourceControlProvider>().WithParameter("provider", provider)
+            .Keyed<ISourceControlProvider>(provider).InstancePerLifetimeScope();
+    }
 });
 
 builder.Services.AddDbContext<LandedexDbContext>(options => options
