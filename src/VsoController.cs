@@ -106,7 +106,7 @@ namespace Landedex.Web.Controllers
                     invitation, nonce));
 
                 return Redirect(
-                    $"https://app.vssps.visualstudio.com/oauth2/authorize?client_id={vsoAppId}&response_type=Assertion&scope={vsoAuthScopes}&state={state}&redirect_uri={vsoRedirectUrl}");
+                    $"{settings.Url}oauth2/authorize?client_id={vsoAppId}&response_type=Assertion&scope={vsoAuthScopes}&state={state}&redirect_uri={vsoRedirectUrl}");
             }
 
             if (code != null)
@@ -129,7 +129,7 @@ namespace Landedex.Web.Controllers
                     }
 
                     var http = new HttpClient();
-                    http.BaseAddress = new Uri("https://app.vssps.visualstudio.com/");
+                    http.BaseAddress = new Uri(settings.Url);
                     http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
                     var tokenRequest = new FormUrlEncodedContent(new Dictionary<string, string>
@@ -180,7 +180,7 @@ namespace Landedex.Web.Controllers
                     if (mode != OAuthMode.Authorize)
                     {
                         var api = new VsoApi(
-                            "https://app.vssps.visualstudio.com/", "https://{0}.visualstudio.com/DefaultCollection/_apis/",
+                            settings.Url, "https://{0}.visualstudio.com/DefaultCollection/_apis/",
                             accessToken, null);
 
                         var vsoUser = await api.GetUser();

@@ -22,5 +22,7 @@ namespace Landedex.Models
     {
         public string AppId { get; set; }
         public string AppSecret { get; set; }
+        // The Azure DevOps address, ending in "/".
+        public string Url { get; set; }
     }
 }

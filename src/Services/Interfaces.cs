@@ -36,7 +36,6 @@ namespace Landedex.Services
         string StoragePath { get; }
         string SystemEncryptionKey { get; }
         string GitHubApiUrl { get; }
-        string VsoUrl { get; }
     }
 
     public interface IEncryptionService

@@ -20,7 +20,6 @@ namespace Landedex.Services
         public string StoragePath => section["StoragePath"];
         public string SystemEncryptionKey => section["SystemEncryptionKey"];
         public string GitHubApiUrl => section["GitHubApiUrl"];
-        public string VsoUrl => section["VsoUrl"] ?? "https://app.vssps.visualstudio.com/";
     }
 
     public class SystemSettingsService : ISystemSettingsService
@@ -58,7 +57,12 @@ namespace Landedex.Services
 
         public VsoSettings RequireVsoSettings()
         {
-            var settings = new VsoSettings { AppId = section["VsoAppId"], AppSecret = section["VsoAppSecret"] };
+            var settings = new VsoSettings
+            {
+                AppId = section["VsoAppId"],
+                AppSecret = section["VsoAppSecret"],
+                Url = (section["VsoUrl"] ?? "https://app.vssps.visualstudio.com/").TrimEnd('/') + "/"
+            };
             if (string.IsNullOrEmpty(settings.AppId) || string.IsNullOrEmpty(settings.AppSecret))
                 throw new BusinessLogicException("Azure DevOps application settings (VsoAppId, VsoAppSecret) are not configured.");
 
