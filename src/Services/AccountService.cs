@@ -39,7 +39,7 @@ namespace Landedex.Services
             string gitHubUsername = null, string bitBucketUsername = null, string vsoUsername = null, string gitLabUsername = null,
             bool subscribeCompanyUpdates = false, bool subscribeTechnicalUpdates = false, string requestIP = null, string recaptchaResponse = null)
         {
-            await VerifyRecaptcha(recaptchaResponse, requestIP);
+            await VerifyRecaptcha(recaptchaResponse, requestIP, vsoUsername);
             var user = NewUser(fullName, email, password, vsoUsername, subscribeCompanyUpdates, subscribeTechnicalUpdates);
 
             var account = new Account
@@ -69,7 +69,7 @@ namespace Landedex.Services
             bool subscribeCompanyUpdates = false, bool subscribeTechnicalUpdates = false, string requestIP = null, string recaptchaResponse = null,
             string planId = null)
         {
-            await VerifyRecaptcha(recaptchaResponse, requestIP);
+            await VerifyRecaptcha(recaptchaResponse, requestIP, vsoUsername);
 
             var invite = db.Invitations.FirstOrDefault(i => i.Token == invitation)
                 ?? throw new BusinessLogicException("Invitation not found or has expired.");
@@ -174,11 +174,12 @@ namespace Landedex.Services
             return unique;
         }
 
-        // reCAPTCHA is checked only when a secret key is set.
-        private async Task VerifyRecaptcha(string recaptchaResponse, string requestIP)
+        // reCAPTCHA is checked only when a secret key is set, and not for a sign-up through
+        // Azure DevOps, whose provider has already identified the person.
+        private async Task VerifyRecaptcha(string recaptchaResponse, string requestIP, string vsoUsername)
         {
             var settings = systemSettings.GetRegistrationSettings();
-            if (string.IsNullOrEmpty(settings.RecaptchaSecretKey))
+            if (string.IsNullOrEmpty(settings.RecaptchaSecretKey) || vsoUsername != null)
                 return;
 
             using var http = new HttpClient();

@@ -38,7 +38,7 @@ public class LandedexFactory : WebApplicationFactory<Program>
     public async Task<(HttpClient Client, JsonNode Session)> SignUp(string fullName, string email, string invitation = null)
     {
         var client = CreateClient();
-        var response = await client.PostAsJsonAsync("/api/account/signup", new { fullName, email, password = "secret1", invitation });
+        var response = await client.PostAsJsonAsync("/api/account/signup", new { fullName, email, password = "secret1", invitation, recaptchaResponse = "answer" });
         response.EnsureSuccessStatusCode();
         return (client, JsonNode.Parse(await response.Content.ReadAsStringAsync()));
     }

@@ -33,7 +33,8 @@ public class StandInFactory : LandedexFactory
             {
                 new { id = "u-1", alias = "ann-dev", email = "ann.dev@example.com", name = "Ann Dev", accounts = new[] { "acme-devops" } },
                 new { id = "u-2", alias = "bob-dev", email = "bob@example.com", name = "Bob Dev", accounts = new string[0] }
-            }
+            },
+            recaptchaSecret = "captcha-secret"
         };
         var path = Path.Combine(Folder, "stubs.json");
         File.WriteAllText(path, JsonSerializer.Serialize(data));
@@ -44,6 +45,8 @@ public class StandInFactory : LandedexFactory
         Settings["Landedex:VsoUrl"] = StubUrl;
         Settings["Landedex:VsoAppId"] = "app-id";
         Settings["Landedex:VsoAppSecret"] = "app-secret";
+        Settings["Landedex:RecaptchaSecretKey"] = "captcha-secret";
+        Settings["Landedex:RecaptchaVerifyUrl"] = StubUrl + "/recaptcha/api/siteverify";
     }
 
     /// <summary>
@@ -56,7 +59,7 @@ public class StandInFactory : LandedexFactory
             return (client, null);
 
         var email = fullName.Replace(' ', '.').ToLowerInvariant() + "@example.com";
-        var session = await client.PostAsJsonAsync("/api/account/signup", new { fullName, email, password = "secret1" }).Json();
+        var session = await client.PostAsJsonAsync("/api/account/signup", new { fullName, email, password = "secret1", recaptchaResponse = "answer" }).Json();
         return (client, session);
     }
 

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Http.Json;
+
 namespace Landedex.Web.Tests;
 
 public class VsoTests : IClassFixture<StandInFactory>
@@ -13,6 +16,8 @@ public class VsoTests : IClassFixture<StandInFactory>
     public async Task SignupMakesAnAccountAndLoginSignsTheSameUserIn()
     {
         var (signup, _) = await factory.Client();
+        var withoutCaptcha = await signup.PostAsJsonAsync("/api/account/signup", new { fullName = "No Captcha", email = "nc@example.com", password = "secret1" });
+        Assert.Equal(HttpStatusCode.BadRequest, withoutCaptcha.StatusCode);
         var back = await StandInFactory.ThroughStandIn(await signup.GetAsync("/vso?mode=Signup"));
         Assert.Null((await StandInFactory.Results(await signup.GetAsync(back)))["error"]);
         Assert.True((bool)(await signup.GetAsync("/api/account/acme-devops/authorization/vso").Json())["isAuthorized"]);
