@@ -25,12 +25,13 @@ namespace Landedex.Vcs
         /// The signature base string: the method, the URL and the parameters sorted by name and
         /// value, each percent-encoded and joined by "&amp;".
         /// </summary>
-        public static string GetSignatureBase(string method, string url, IEnumerable<KeyValuePair<string, string>> parameters)
+        private static string GetSignatureBase(string method, string url, IEnumerable<KeyValuePair<string, string>> parameters)
         {
             var normalized = string.Join("&", parameters
                 .Where(p => p.Key != "oauth_signature")
-                .Select(p => Encode(p.Key) + "=" + Encode(p.Value))
-                .OrderBy(p => p, StringComparer.Ordinal));
+                .Select(p => (Name: Encode(p.Key), Value: Encode(p.Value)))
+                .OrderBy(p => p.Name, StringComparer.Ordinal).ThenBy(p => p.Value, StringComparer.Ordinal)
+                .Select(p => p.Name + "=" + p.Value));
 
             return method.ToUpperInvariant() + "&" + Encode(url) + "&" + Encode(normalized);
         }
