@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Landedex.Web.Tests;
 
@@ -20,6 +22,15 @@ public class HomeAndSignupTests : IClassFixture<LandedexFactory>
         Assert.Contains("<script src=\"/dist/app.js\"></script>", html);
         Assert.Contains("<link rel=\"stylesheet\" href=\"/dist/app.css\" />", html);
         Assert.Contains("\"version\":\"1.0.0.0\"", html);
+    }
+
+    [Fact]
+    public async Task RequireSecureConnectionRedirectsPagePathsTo443()
+    {
+        var secure = factory.WithWebHostBuilder(b => b.UseSetting("Landedex:RequireSecureConnection", "true"));
+        var response = await secure.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }).GetAsync("/project/ann/web");
+
+        Assert.Equal(new Uri("https://localhost:443/project/ann/web"), response.Headers.Location);
     }
 
     [Fact]

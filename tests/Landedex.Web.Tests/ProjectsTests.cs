@@ -121,6 +121,9 @@ public class ProjectsTests : IClassFixture<LandedexFactory>
 
         (await client.DeleteAsync("/api/projects/de-lete/old")).EnsureSuccessStatusCode();
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/api/projects/de-lete/old/details")).StatusCode);
-        Assert.Contains("deleted", (string)(await client.GetAsync("/api/account/events?recordsCount=1").Json())[0]["message"]);
+        var events = await client.GetAsync("/api/account/events?recordsCount=3").Json();
+        Assert.Contains("deleted by", (string)events[0]["message"]);
+        Assert.Contains("Build cache deleted", (string)events[1]["message"]);
+        Assert.Contains("added by", (string)events[2]["message"]);
     }
 }
