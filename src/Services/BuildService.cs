@@ -93,8 +93,18 @@ namespace Landedex.Services
 
         public Task<List<BuildJobModel>> GetBuildJobs(int buildId)
         {
+            return Task.FromResult(JobModels(buildId));
+        }
+
+        public Task<List<BuildJobModel>> GetBuildJobs(Build build)
+        {
+            return GetBuildJobs(build.BuildId);
+        }
+
+        private List<BuildJobModel> JobModels(int buildId)
+        {
             var jobs = db.BuildJobs.Where(j => j.BuildId == buildId).OrderBy(j => j.Job.Created).ThenBy(j => j.Job.Name).ToList();
-            return Task.FromResult(jobs.Select(j => new BuildJobModel
+            return jobs.Select(j => new BuildJobModel
             {
                 JobId = j.JobId,
                 Name = j.Job.Name,
@@ -103,12 +113,7 @@ namespace Landedex.Services
                 Created = j.Job.Created,
                 Started = j.Job.Started,
                 Finished = j.Job.Finished
-            }).ToList());
-        }
-
-        public Task<List<BuildJobModel>> GetBuildJobs(Build build)
-        {
-            return GetBuildJobs(build.BuildId);
+            }).ToList();
         }
 
         /// <summary>
@@ -236,7 +241,7 @@ namespace Landedex.Services
         public BuildModel ToModel(Build build)
         {
             var model = ToListModel(build);
-            model.Jobs = GetBuildJobs(build).Result;
+            model.Jobs = JobModels(build.BuildId);
             return model;
         }
 
