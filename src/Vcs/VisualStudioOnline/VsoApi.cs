@@ -18,7 +18,6 @@ namespace Landedex.Vcs.VisualStudioOnline
 
     public class VsoAccount
     {
-        public string AccountId { get; set; }
         public string AccountName { get; set; }
     }
 
@@ -56,7 +55,7 @@ namespace Landedex.Vcs.VisualStudioOnline
         {
             var memberId = (user ?? await GetUser()).Id;
             var accounts = await GetJson($"_apis/accounts?memberId={Uri.EscapeDataString(memberId ?? "")}&api-version=1.0");
-            return accounts["value"].Select(a => new VsoAccount { AccountId = a.Value<string>("accountId"), AccountName = a.Value<string>("accountName") }).ToList();
+            return accounts["value"].Select(a => new VsoAccount { AccountName = a.Value<string>("accountName") }).ToList();
         }
 
         private async Task<JObject> GetJson(string path)
