@@ -86,7 +86,7 @@ namespace Landedex.Web.Controllers.Api
                 // "failed" or "cancelled".
                 if (request.ReRunIncomplete && !build!.Jobs.Any(j => j.Job.Status == "failed" || j.Job.Status == "cancelled"))
                 {
-                    throw new Exception($"No failed or cancelled jobs in build with ID {request.BuildId}");
+                    throw new BusinessLogicException($"No failed or cancelled jobs in build with ID {request.BuildId}");
                 }
 
                 if (this.CheckProjectRunAccessRights(securityContext, build.Project))

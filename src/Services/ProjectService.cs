@@ -57,6 +57,7 @@ namespace Landedex.Services
             var environment = db.DeploymentEnvironments.Find(environmentId);
             if (environment == null || securityContext.Membership == null || environment.AccountId != securityContext.Membership.AccountId)
                 throw new ResourceNotFoundException("Environment not found or access denied.");
+            securityContext.RequireAccessRight(environment.AccessRights, "View");
 
             return AccountProjects(securityContext).ToList().Where(p => environment.AllProjects || environment.ProjectIds.Contains(p.ProjectId));
         }

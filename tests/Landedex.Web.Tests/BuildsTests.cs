@@ -94,6 +94,9 @@ public class BuildsTests : IClassFixture<LandedexFactory>
         Assert.Equal(new[] { "success", "queued" }, rebuilt["jobs"].AsArray().Select(j => (string)j["status"]));
         Assert.Equal("main", (string)rebuilt["branch"]);
         Assert.NotEqual(buildId, (int)rebuilt["buildId"]);
+        var refused = await client.PutAsJsonAsync("/api/builds", new { buildId = (int)rebuilt["buildId"], reRunIncomplete = true });
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Equal($"No failed or cancelled jobs in build with ID {rebuilt["buildId"]}", (string)JsonNode.Parse(await refused.Content.ReadAsStringAsync())["message"]);
     }
 
     [Fact]

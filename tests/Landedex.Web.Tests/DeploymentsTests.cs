@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using Landedex.Entities;
 
 namespace Landedex.Web.Tests;
@@ -24,13 +25,13 @@ public class DeploymentsTests : IClassFixture<LandedexFactory>
         for (var i = 0; i < 3; i++)
             builds.Add((int)(await client.StartBuild("dep-loy", "app", "main"))["buildId"]);
 
+        var hidden = new DeploymentEnvironment { AccountId = accountId, Name = "Hidden", Provider = "FTP", AllProjects = true, AccessRights = { new RoleAccessRights { RoleId = roleId, Rights = { "Deploy" } } } };
         factory.Db(db =>
         {
             db.Builds.Find(builds[0]).Status = "success";
             db.Builds.Find(builds[2]).Status = "success";
             var staging = new DeploymentEnvironment { AccountId = accountId, Name = "Staging", Provider = "FTP", AllProjects = true };
             var production = new DeploymentEnvironment { AccountId = accountId, Name = "Production", Provider = "Azure", ProjectIds = { projectId } };
-            var hidden = new DeploymentEnvironment { AccountId = accountId, Name = "Hidden", Provider = "FTP", AllProjects = true, AccessRights = { new RoleAccessRights { RoleId = roleId, Rights = { "Deploy" } } } };
             db.DeploymentEnvironments.AddRange(staging, production, hidden);
             foreach (var (build, environment) in new[] { (0, staging), (0, production), (2, staging) })
                 db.Deployments.Add(new Deployment { ProjectId = projectId, BuildId = builds[build], Environment = environment, Status = "success", Created = DateTime.UtcNow });
@@ -53,5 +54,8 @@ public class DeploymentsTests : IClassFixture<LandedexFactory>
         var projects = await client.GetAsync($"/api/projects/environment/{environmentId}").Json();
         Assert.Equal(new[] { "Api", "App" }, projects.AsArray().Select(p => (string)p["name"]));
         Assert.Equal(HttpStatusCode.NotFound, (await other.GetAsync($"/api/projects/environment/{environmentId}")).StatusCode);
+        var refused = await client.GetAsync($"/api/projects/environment/{hidden.DeploymentEnvironmentId}");
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Equal("Access denied: the \"View\" right is required.", (string)JsonNode.Parse(await refused.Content.ReadAsStringAsync())["message"]);
     }
 }
