@@ -45,9 +45,8 @@ builder.Services.Configure<ApiBehaviorOptions>(options => options.DisableImplici
 builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme)
     .AddCookie(options =>
     {
-        // API calls without a cookie get 401 and a denied one 403, not a redirect to a page.
+        // API calls without a cookie get 401, not a redirect to a page.
         options.Events.OnRedirectToLogin = context => { context.Response.StatusCode = 401; return Task.CompletedTask; };
-        options.Events.OnRedirectToAccessDenied = context => { context.Response.StatusCode = 403; return Task.CompletedTask; };
     });
 builder.Services.AddAuthorization(options => options.AddPolicy("Cookie or Token", policy => policy
     .AddAuthenticationSchemes(CookieAuthenticationDefaults.AuthenticationScheme)

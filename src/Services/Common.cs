@@ -48,15 +48,28 @@ namespace Landedex.Services
     public static class BuildStatus
     {
         public const string Queued = "queued";
-        public const string Running = "running";
-        public const string Cancelling = "cancelling";
         public const string Success = "success";
         public const string Failed = "failed";
         public const string Cancelled = "cancelled";
 
-        public static bool IsSuccess(string status) => status == Success;
-        public static bool IsFailed(string status) => status == Failed;
-        public static bool IsCancelled(string status) => status == Cancelled;
-        public static bool IsCompleted(string status) => IsSuccess(status) || IsFailed(status) || IsCancelled(status);
+        public static bool IsSuccess(string status)
+        {
+            return status == Success;
+        }
+
+        public static bool IsFailed(string status)
+        {
+            return status == Failed;
+        }
+
+        public static bool IsCancelled(string status)
+        {
+            return status == Cancelled;
+        }
+
+        public static bool IsCompleted(string status)
+        {
+            return IsSuccess(status) || IsFailed(status) || IsCancelled(status);
+        }
     }
 }

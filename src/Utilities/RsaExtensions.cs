@@ -1,6 +1,4 @@
-using System;
 using System.Security.Cryptography;
-using System.Xml.Linq;
 
 namespace Landedex.Utilities
 {
@@ -12,20 +10,7 @@ namespace Landedex.Utilities
         /// </summary>
         public static void FromXmlStringCore(this RSA rsa, string xmlString)
         {
-            var root = XElement.Parse(xmlString);
-            byte[] Value(string name) => root.Element(name) is XElement e ? Convert.FromBase64String(e.Value) : null;
-
-            rsa.ImportParameters(new RSAParameters
-            {
-                Modulus = Value("Modulus"),
-                Exponent = Value("Exponent"),
-                P = Value("P"),
-                Q = Value("Q"),
-                DP = Value("DP"),
-                DQ = Value("DQ"),
-                InverseQ = Value("InverseQ"),
-                D = Value("D")
-            });
+            rsa.FromXmlString(xmlString);
         }
     }
 }

@@ -28,7 +28,6 @@ namespace Landedex.Vcs
         private static string GetSignatureBase(string method, string url, IEnumerable<KeyValuePair<string, string>> parameters)
         {
             var normalized = string.Join("&", parameters
-                .Where(p => p.Key != "oauth_signature")
                 .Select(p => (Name: Encode(p.Key), Value: Encode(p.Value)))
                 .OrderBy(p => p.Name, StringComparer.Ordinal).ThenBy(p => p.Value, StringComparer.Ordinal)
                 .Select(p => p.Name + "=" + p.Value));
@@ -37,20 +36,14 @@ namespace Landedex.Vcs
         }
 
         /// <summary>
-        /// Signs with RSA-SHA1 when a key is given, else with HMAC-SHA1 over the consumer and
-        /// token secrets.
+        /// Signs with RSA-SHA1, which needs the private key alone: the consumer and token secrets
+        /// are not used.
         /// </summary>
         public string GenerateSignature(string method, string url, IDictionary<string, string> parameters, string consumerSecret, string tokenSecret, RSA privateKey)
         {
             var signatureBase = Encoding.ASCII.GetBytes(GetSignatureBase(method, url, parameters));
 
-            if (privateKey != null)
-            {
-                return Convert.ToBase64String(privateKey.SignData(signatureBase, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
-            }
-
-            using var hmac = new HMACSHA1(Encoding.ASCII.GetBytes(Encode(consumerSecret ?? "") + "&" + Encode(tokenSecret ?? "")));
-            return Convert.ToBase64String(hmac.ComputeHash(signatureBase));
+            return Convert.ToBase64String(privateKey.SignData(signatureBase, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
         }
 
         private static string Encode(string value)

@@ -27,12 +27,10 @@ namespace Landedex.Vcs.VisualStudioOnline
     public class VsoApi
     {
         private readonly HttpClient http;
-        private readonly string accountUrlFormat;
         private VsoUser user;
 
         public VsoApi(string baseUrl, string accountUrlFormat, string accessToken, HttpMessageHandler messageHandler)
         {
-            this.accountUrlFormat = accountUrlFormat;
             http = new HttpClient(messageHandler ?? new HttpClientHandler()) { BaseAddress = new Uri(baseUrl) };
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
             http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
