@@ -69,8 +69,10 @@ namespace Landedex.Web
 
         public static async Task<string> GetRawBodyStringAsync(this HttpRequest request)
         {
-            using var reader = new StreamReader(request.Body);
-            return await reader.ReadToEndAsync();
+            using (var reader = new StreamReader(request.Body))
+            {
+                return await reader.ReadToEndAsync();
+            }
         }
 
         /// <summary>
@@ -87,8 +89,10 @@ namespace Landedex.Web
                 if (ContentDispositionHeaderValue.TryParse(section.ContentDisposition, out var disposition) &&
                     MultipartRequestHelper.HasFileContentDisposition(disposition))
                 {
-                    using var target = File.Create(targetFilePath);
-                    await section.Body.CopyToAsync(target);
+                    using (var target = File.Create(targetFilePath))
+                    {
+                        await section.Body.CopyToAsync(target);
+                    }
                     return;
                 }
             }

@@ -50,14 +50,15 @@ namespace Landedex.Web
     {
         public void OnException(ExceptionContext context)
         {
-            int? status = context.Exception switch
-            {
-                ResourceNotFoundException => 404,
-                AccessDeniedException => 403,
-                UnauthorizedAccessException => 401,
-                BusinessLogicException or ArgumentException => 400,
-                _ => null
-            };
+            int? status = null;
+            if (context.Exception is ResourceNotFoundException)
+                status = 404;
+            else if (context.Exception is AccessDeniedException)
+                status = 403;
+            else if (context.Exception is UnauthorizedAccessException)
+                status = 401;
+            else if (context.Exception is BusinessLogicException || context.Exception is ArgumentException)
+                status = 400;
 
             if (status.HasValue)
             {

@@ -34,7 +34,10 @@ namespace Landedex.Web.Security
             get { Load(); return membership; }
         }
 
-        public Account Account => Membership?.Account;
+        public Account Account
+        {
+            get { return Membership?.Account; }
+        }
 
         public void SetMembership(AccountUser membership)
         {

@@ -71,8 +71,9 @@ namespace Landedex.Services
         {
             await VerifyRecaptcha(recaptchaResponse, requestIP, vsoUsername);
 
-            var invite = db.Invitations.FirstOrDefault(i => i.Token == invitation)
-                ?? throw new BusinessLogicException("Invitation not found or has expired.");
+            var invite = db.Invitations.FirstOrDefault(i => i.Token == invitation);
+            if (invite == null)
+                throw new BusinessLogicException("Invitation not found or has expired.");
             var user = NewUser(fullName, email, password, vsoUsername, subscribeCompanyUpdates, subscribeTechnicalUpdates);
 
             var membership = new AccountUser { Account = invite.Account, User = user, Role = invite.Role, IsCollaborator = true, Created = DateTime.UtcNow };
@@ -182,17 +183,19 @@ namespace Landedex.Services
             if (string.IsNullOrEmpty(settings.RecaptchaSecretKey) || vsoUsername != null)
                 return;
 
-            using var http = new HttpClient();
-            var response = await http.PostAsync(settings.RecaptchaVerifyUrl, new FormUrlEncodedContent(new Dictionary<string, string>
+            using (var http = new HttpClient())
             {
-                { "secret", settings.RecaptchaSecretKey },
-                { "response", recaptchaResponse ?? "" },
-                { "remoteip", requestIP ?? "" }
-            }));
+                var response = await http.PostAsync(settings.RecaptchaVerifyUrl, new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    { "secret", settings.RecaptchaSecretKey },
+                    { "response", recaptchaResponse ?? "" },
+                    { "remoteip", requestIP ?? "" }
+                }));
 
-            var result = JObject.Parse(await response.Content.ReadAsStringAsync());
-            if (result.Value<bool?>("success") != true)
-                throw new BusinessLogicException("reCAPTCHA verification failed. Please try again.");
+                var result = JObject.Parse(await response.Content.ReadAsStringAsync());
+                if (result.Value<bool?>("success") != true)
+                    throw new BusinessLogicException("reCAPTCHA verification failed. Please try again.");
+            }
         }
     }
 }

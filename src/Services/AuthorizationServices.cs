@@ -46,8 +46,11 @@ namespace Landedex.Services
 
         public StashAuthorizationSettings GetAuthorizationSettings(Account account)
         {
-            return (account == null ? null : db.StashAuthorizationSettings.Find(account.AccountId))
-                ?? throw new BusinessLogicException("Bitbucket Server authorization settings (server URL, consumer key and signing key) are not configured for this account.");
+            var settings = account == null ? null : db.StashAuthorizationSettings.Find(account.AccountId);
+            if (settings == null)
+                throw new BusinessLogicException("Bitbucket Server authorization settings (server URL, consumer key and signing key) are not configured for this account.");
+
+            return settings;
         }
 
         public void UpdateAuthorization(Account account, string accessToken)

@@ -21,13 +21,19 @@ namespace Landedex.Services
         }
 
         public void Info(EventLogSource source, object sourceId, string message, object details = null, AddSource[] addSources = null)
-            => Add("Info", source, sourceId, message, details, addSources);
+        {
+            Add("Info", source, sourceId, message, details, addSources);
+        }
 
         public void Warning(EventLogSource source, object sourceId, string message, object details = null, AddSource[] addSources = null)
-            => Add("Warning", source, sourceId, message, details, addSources);
+        {
+            Add("Warning", source, sourceId, message, details, addSources);
+        }
 
         public void Error(EventLogSource source, object sourceId, string message, object details = null, AddSource[] addSources = null)
-            => Add("Error", source, sourceId, message, details, addSources);
+        {
+            Add("Error", source, sourceId, message, details, addSources);
+        }
 
         public async Task<IList<EventLogRecord>> GetRecords(EventLogSource source, object sourceId, string startRowKey, int recordsCount)
         {

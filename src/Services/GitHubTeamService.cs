@@ -33,30 +33,33 @@ namespace Landedex.Services
         /// </summary>
         public async Task<List<GitHubTeamModel>> GetAllTeams(Account account)
         {
-            var authorization = db.FindAuthorization(account, "gitHub")
-                ?? throw new BusinessLogicException("The account has no GitHub authorization.");
+            var authorization = db.FindAuthorization(account, "gitHub");
+            if (authorization == null)
+                throw new BusinessLogicException("The account has no GitHub authorization.");
 
-            using var http = new HttpClient();
-            // GitHub refuses requests without a User-Agent.
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("LandeDex");
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("token", authorization.AccessToken);
-            var response = await http.GetAsync(settings.GitHubApiUrl.TrimEnd('/') + "/user/teams?per_page=100");
-            response.EnsureSuccessStatusCode();
-
-            var mapped = GetAccountTeams(account).ToList();
-            return JArray.Parse(await response.Content.ReadAsStringAsync()).Select(t =>
+            using (var http = new HttpClient())
             {
-                var teamId = t.Value<long>("id");
-                var team = mapped.FirstOrDefault(m => m.TeamId == teamId);
-                return new GitHubTeamModel
+                // GitHub refuses requests without a User-Agent.
+                http.DefaultRequestHeaders.UserAgent.ParseAdd("LandeDex");
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("token", authorization.AccessToken);
+                var response = await http.GetAsync(settings.GitHubApiUrl.TrimEnd('/') + "/user/teams?per_page=100");
+                response.EnsureSuccessStatusCode();
+
+                var mapped = GetAccountTeams(account).ToList();
+                return JArray.Parse(await response.Content.ReadAsStringAsync()).Select(t =>
                 {
-                    GitHubTeamId = team?.GitHubTeamId ?? 0,
-                    TeamId = teamId,
-                    Name = t.Value<string>("name"),
-                    Organization = (string)t["organization"]?["login"],
-                    RoleId = team?.RoleId ?? 0
-                };
-            }).ToList();
+                    var teamId = t.Value<long>("id");
+                    var team = mapped.FirstOrDefault(m => m.TeamId == teamId);
+                    return new GitHubTeamModel
+                    {
+                        GitHubTeamId = team?.GitHubTeamId ?? 0,
+                        TeamId = teamId,
+                        Name = t.Value<string>("name"),
+                        Organization = (string)t["organization"]?["login"],
+                        RoleId = team?.RoleId ?? 0
+                    };
+                }).ToList();
+            }
         }
 
         public Task UpdateAccountTeams(Account account, IList<GitHubTeamModel> teams)

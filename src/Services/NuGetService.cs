@@ -35,14 +35,20 @@ namespace Landedex.Services
 
         public NuGetFeed GetAccountFeed(Account account)
         {
-            return db.NuGetFeeds.FirstOrDefault(f => f.AccountId == account.AccountId && f.ProjectId == null)
-                ?? throw new ResourceNotFoundException("NuGet feed not found.");
+            var feed = db.NuGetFeeds.FirstOrDefault(f => f.AccountId == account.AccountId && f.ProjectId == null);
+            if (feed == null)
+                throw new ResourceNotFoundException("NuGet feed not found.");
+
+            return feed;
         }
 
         public NuGetFeed GetProjectFeed(Project project)
         {
-            return db.NuGetFeeds.FirstOrDefault(f => f.ProjectId == project.ProjectId)
-                ?? throw new ResourceNotFoundException("NuGet feed not found.");
+            var feed = db.NuGetFeeds.FirstOrDefault(f => f.ProjectId == project.ProjectId);
+            if (feed == null)
+                throw new ResourceNotFoundException("NuGet feed not found.");
+
+            return feed;
         }
 
         public void RenameFeed(NuGetFeed feed, string renamedFeedId)

@@ -17,9 +17,20 @@ namespace Landedex.Services
             section = configuration.GetSection("Landedex");
         }
 
-        public string StoragePath => section["StoragePath"];
-        public string SystemEncryptionKey => section["SystemEncryptionKey"];
-        public string GitHubApiUrl => section["GitHubApiUrl"];
+        public string StoragePath
+        {
+            get { return section["StoragePath"]; }
+        }
+
+        public string SystemEncryptionKey
+        {
+            get { return section["SystemEncryptionKey"]; }
+        }
+
+        public string GitHubApiUrl
+        {
+            get { return section["GitHubApiUrl"]; }
+        }
     }
 
     public class SystemSettingsService : ISystemSettingsService

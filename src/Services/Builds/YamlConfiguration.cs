@@ -123,7 +123,11 @@ namespace Landedex.Services.Builds
 
         private static T Expect<T>(YamlNode node, string message) where T : YamlNode
         {
-            return node as T ?? throw new YamlParseException(message, (int)node.Start.Line, (int)node.Start.Column);
+            var result = node as T;
+            if (result == null)
+                throw new YamlParseException(message, (int)node.Start.Line, (int)node.Start.Column);
+
+            return result;
         }
     }
 }
