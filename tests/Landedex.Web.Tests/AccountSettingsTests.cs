@@ -64,8 +64,13 @@ public class AccountSettingsTests : IClassFixture<LandedexFactory>
     public async Task EncryptAndWebhookAnswerPerPermission()
     {
         var (owner, session) = await factory.SignUp("Enc Rypt", "encrypt@example.com");
-        var encrypted = await (await owner.PostAsJsonAsync("/api/account/encrypt", new { plainValue = "s3cret" })).Content.ReadAsStringAsync();
+        var response = await owner.PostAsJsonAsync("/api/account/encrypt", new { plainValue = "s3cret" });
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var encrypted = await response.Content.ReadAsStringAsync();
         Assert.NotEqual("s3cret", encrypted);
+        await owner.AddProject("Vault", "enc/vault");
+        (await owner.PutAsync("/api/projects/enc-rypt/vault/settings/yaml", new StringContent($"environment:\n  TOKEN:\n    secure: {encrypted}\n"))).EnsureSuccessStatusCode();
+        Assert.Equal("s3cret", (string)(await owner.GetAsync("/api/projects/enc-rypt/vault/settings/environment-variables").Json())[0]["value"]);
         Assert.StartsWith("http://127.0.0.1:5000/api/webhooks/", await owner.GetStringAsync("/api/account/webhook"));
 
         var accountId = (int)session["accounts"][0]["accountId"];
