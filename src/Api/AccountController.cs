@@ -338,6 +338,7 @@ namespace Landedex.Web.Controllers.Api
             catch (Exception ex)
             {
                 eventLog.Error(EventLogSource.Account, securityContext.Account.AccountId, $"Error revoking {vcsProviderName} authorization by <user-details id=\"{securityContext.User.UserId}\"></user-details>: {ex.Message}");
+                throw;
             }
         }
 

@@ -485,9 +485,9 @@ namespace Landedex.Web.Controllers.Api
         [ResponseCache(Duration = 0, Location = ResponseCacheLocation.Any)]
         public async Task<IActionResult> GetProjectStatusImageByRepositoryName(string repositoryType, string repositoryName, string branch = null, bool? retina = null, bool? svg = null, string passingText = null, string failingText = null, string pendingText = null, bool? pr = null)
         {
-            // A null branch leaves an empty final segment in the key, so it differs from any named
+            // A null branch leaves an empty segment in the key, so it differs from any named
             // branch.
-            var cacheKey = $"badge_by_repo_name_{repositoryType}_{repositoryName}_{branch}";
+            var cacheKey = $"badge_by_repo_name_{repositoryType}_{repositoryName}_{branch}_{pr}";
             var buildStatus = await this.cache.GetStringAsync(cacheKey);
             if (buildStatus == null)
             {
@@ -529,7 +529,7 @@ namespace Landedex.Web.Controllers.Api
         [ResponseCache(Duration = 0, Location = ResponseCacheLocation.Any)]
         public async Task<IActionResult> GetProjectStatusImage(string id, string branch = null, bool? retina = null, bool? svg = null, string passingText = null, string failingText = null, string pendingText = null, bool? pr = null)
         {
-            var cacheKey = $"badge_by_id_branch_{id}_{branch}";
+            var cacheKey = $"badge_by_id_branch_{id}_{branch}_{pr}";
             var buildStatus = await this.cache.GetStringAsync(cacheKey);
             if (buildStatus == null)
             {

@@ -39,6 +39,11 @@ public class GitHubTeamsTests : IClassFixture<StandInFactory>
     {
         var (client, session) = await factory.SignUp("Rae Vogt", "rae@example.com");
         AuthorizeGitHub(session);
+        var accountId = (int)session["accounts"][0]["accountId"];
+        factory.Db(db => db.Invitations.Add(new Invitation { Token = "join-rae", AccountId = accountId, RoleId = db.Roles.Single(r => r.AccountId == accountId && r.Name == "User").RoleId }));
+        var (user, _) = await factory.SignUp("Uli Vogt", "uli@example.com", "join-rae");
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.DeleteAsync("/api/account/rae-vogt/authorization/gitHub")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.DeleteAsync("/api/account/authorization/gitLab")).StatusCode);
 
         var details = await client.GetAsync("/api/account/authorization/gitHub").Json();
         Assert.True((bool)details["isAuthorized"]);
