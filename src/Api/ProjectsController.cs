@@ -547,12 +547,12 @@ namespace Landedex.Web.Controllers.Api
 
                 if (project.IsPrivateRepository && project.RepositoryType != "gitHub" && project.RepositoryType != "bitBucket")
                 {
-                    string refererReferrer = this.Request.Headers["Referer"].Count > 0 ? this.Request.Headers["Referer"].ToString() : "";
-                    if (!refererReferrer.Contains(".landedex.com"))
+                    string referrer = this.Request.Headers["Referer"].Count > 0 ? this.Request.Headers["Referer"].ToString() : "";
+                    if (!referrer.Contains(".landedex.com"))
                     {
                         // This runs only on a cache miss, so it happens at most once per cache key
                         // per 30 minutes. A missing Referer is stored as an empty string.
-                        await this.cache.HashAddAsync("private-status-badges", id, refererReferrer);
+                        await this.cache.HashAddAsync("private-status-badges", id, referrer);
                     }
                 }
 
