@@ -688,7 +688,7 @@ namespace Landedex.Web.Controllers.Api
             var ymlSettings = await this.Request.GetRawBodyStringAsync();
             try
             {
-                var configurations = YamlConfiguration.Parse(ymlSettings);
+                YamlConfiguration.Parse(ymlSettings);
                 return new YamlValidationResults { IsValid = true };
             }
             catch (YamlParseException exc)
