@@ -58,7 +58,7 @@ namespace Landedex.Web.Controllers
             var privateKeyXmlString = authorizationSettings.SigningKey;
             
             var privateKey = new System.Security.Cryptography.RSACryptoServiceProvider();
-            privateKey.FromXmlStringCore(privateKeyXmlString);
+            privateKey.FromXmlString(privateKeyXmlString);
 
             var stashUrl = authorizationSettings.Url;
             var results = new OAuthCallbackResults { Provider = "stash" };
